@@ -6,7 +6,7 @@ using HarmonyLib;
 using ImmersiveMining.Config;
 using ImmersiveMining.Mechanics;
 using ImmersiveMining.Networking;
-using ImmersiveMining.Systems;
+using Systems;
 using Vintagestory.API;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
