@@ -74,6 +74,7 @@ namespace Systems
         private EnumHandling OnBeforeSlotChanged(ActiveSlotChangeEventArgs e)
         {
             ResetState();
+            DamageGate.ClearFor(capi.World.Player.Entity.EntityId);
             RemoveAllKnifeTriggers(animMgr);
             RemoveAllKnifeTriggers(tpMgr);
             RemoveAllKnifeTriggers(fpSelfMgr);
@@ -295,7 +296,7 @@ namespace Systems
         }
 
         /// <summary>
-        /// Clears all swing state, reopens nothing in the damage gate, and restores durability;
+        /// Clears all swing state and restores durability, leaving the damage gate to other tools;
         /// used on slot change and when no cut animation is running.
         /// </summary>
         private void ResetState()
@@ -308,7 +309,6 @@ namespace Systems
             _lastIter = -1;
             _lastFrame = 0f;
             _nextImpactIndex = 0;
-                DamageGate.ClearFor(capi.World.Player.Entity.EntityId);
             DurabilityField.SetValue(null, OrigDurability);
         }
 
