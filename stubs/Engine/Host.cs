@@ -38,7 +38,9 @@ namespace Host
         public readonly ClientAPI Client;
         public Player ServerPlayer, ClientPlayer;
         public SystemMouseInWorldInteractions MouseInteractions;
-        public long ElapsedMilliseconds;
+        /// <summary>Game time since the process started; it runs on across worlds, as the engine's does.</summary>
+        public long ElapsedMilliseconds => clock;
+        static long clock;
         public bool Joined;
         readonly Queue<Action> packets = new();
 
@@ -61,15 +63,13 @@ namespace Host
             return mod;
         }
 
-        /// <summary>Starts every mod on both sides, then loads the block types in their assets.</summary>
+        /// <summary>Starts every mod system, then each on the server side, then on the client side; then loads the block types in the mods' assets.</summary>
         public void Start()
         {
-            foreach (var sys in Mods.SelectMany(m => m.Systems))
-            {
-                sys.Start(Server);
-                sys.StartServerSide(Server);
-                sys.StartClientSide(Client);
-            }
+            var systems = Mods.SelectMany(m => m.Systems).ToList();
+            systems.ForEach(s => s.Start(Server));
+            systems.ForEach(s => s.StartServerSide(Server));
+            systems.ForEach(s => s.StartClientSide(Client));
             foreach (var mod in Mods) BlockLoader.LoadBlockTypes(this, mod);
         }
 
@@ -133,7 +133,7 @@ namespace Host
         /// <summary>One frame: animations move on, the client ticks, what the server learns from the client is copied over, then the server ticks.</summary>
         public void Tick(float dt = 1 / 30f)
         {
-            ElapsedMilliseconds += (long)Math.Round(dt * 1000);
+            clock += (long)Math.Round(dt * 1000);
             if (ClientPlayer != null)
             {
                 ClientPlayer.Entity.TpAnimManager.OnFrame(dt);

@@ -2,9 +2,7 @@
 // lowers; a player with none left is exhausted.
 using System;
 using System.Collections.Generic;
-using Vintagestory.API.Client;
 using Vintagestory.API.Common;
-using Vintagestory.API.Server;
 
 namespace Vigor
 {
@@ -14,8 +12,8 @@ namespace Vigor
         public StaminaAPI ClientAPI { get; private set; }
         readonly StaminaAPI stamina = new();
 
-        public override void StartServerSide(ICoreServerAPI api) => ServerAPI = stamina;
-        public override void StartClientSide(ICoreClientAPI api) => ClientAPI = stamina;
+        /// <summary>Both sides of the one process share the stamina store.</summary>
+        public override void Start(ICoreAPI api) => ServerAPI = ClientAPI = stamina;
     }
 
     public class StaminaAPI
