@@ -1,6 +1,7 @@
 // The start: plays the engine's part and nothing more. It builds a world in the folder given (or
-// a temporary one), loads the mod, joins one player holding a pickaxe aimed at a stone block,
-// plays one swing and prints what came back.
+// a temporary one) and loads both mods. It joins one player holding a pickaxe aimed at a stone
+// block, plays one swing and prints what came back; then it places two facing roof slopes under a
+// ridge, with an eave below one of them, and prints each piece's worked-out shape and mesh.
 using System;
 using System.IO;
 using System.Linq;
@@ -9,10 +10,12 @@ using ImmersiveMining;
 using ImmersiveMining.Networking;
 using Vintagestory.API.Common;
 using Vintagestory.API.MathTools;
+using VSRoofing;
 
 string folder = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "immersivemining-" + Guid.NewGuid().ToString("N")[..8]);
 using var game = new Game(folder);
 game.LoadMod(Path.Combine(AppContext.BaseDirectory, "mods", "immersivemining"), typeof(ImmersiveMiningServer).Assembly);
+game.LoadMod(Path.Combine(AppContext.BaseDirectory, "mods", "vsroofing"), typeof(AutoRoofEntity).Assembly);
 game.Start();
 
 Block stone = game.RegisterBlock(new Block
@@ -49,3 +52,19 @@ Console.WriteLine($"Particles spawned: {game.Effects.Count(e => e.What == "parti
 float left = game.MouseInteractions.Damaged.TryGetValue(pos, out var damage) ? damage.RemainingResistance : stone.Resistance;
 Console.WriteLine($"Block resistance: {stone.Resistance} -> {left:0.###}");
 foreach (string line in game.Log) Console.WriteLine(line);
+
+var pieces = new (string Code, BlockPos Pos)[]
+{
+    ("autoroof-standard-east", new BlockPos(10, 1, 0)), ("autoroof-standard-west", new BlockPos(12, 1, 0)),
+    ("autoroof-ridge-north", new BlockPos(11, 2, 0)), ("autoroof-eave-east", new BlockPos(9, 0, 0)),
+};
+foreach (var (code, at) in pieces) game.BlockAccessor.SetBlock(game.GetBlockType("vsroofing:" + code).Id, at);
+foreach (var (code, at) in pieces)
+{
+    var piece = game.BlockAccessor.GetBlockEntity<AutoRoofEntity>(at);
+    var mesh = game.Tesselate(at);
+    string shape = piece.RoofType == AutoRoofType.Ridge
+        ? "faces " + string.Join(" ", piece.RidgeInfo.Select((f, i) => $"{BlockFacing.ALLFACES[i]}={(f is { } v ? $"{v.Slope}/{v.Placement}" : "-")}"))
+        : $"slope {piece.Info.Slope} {piece.Info.Placement}, corner {piece.RoofCornerType}";
+    Console.WriteLine($"Roof {code} at {at}: {shape}; beams {string.Join(",", piece.Beams.Values.SelectMany(b => b).Select(b => b.Name))}; mesh {mesh.VerticesCount} vertices");
+}

@@ -22,7 +22,7 @@ namespace VSRoofing
         protected AutoSlopeInfo? GetMatchingAutoSlopeInfo(BlockPos pos, string direction, CornerMatch cornerMatch = CornerMatch.All, bool matchRidge = true)
         {
             var perpendicular = Api?.World.BlockAccessor.GetBlockEntity<AutoRoofEntity>(pos);
-            if (perpendicular != null && perpendicular.RoofType == AutoRoofType.Slope &&
+            if (perpendicular != null && perpendicular.RoofType == AutoRoofType.Standard &&
                 (perpendicular.Block.Variant["side"] == direction ||
                 (perpendicular.CornerInfo?.Direction == direction && (
                     cornerMatch == CornerMatch.All ||

@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common.Entities;
+using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Server;
 
@@ -120,6 +121,7 @@ namespace Vintagestory.API.Common
     {
         public CollectibleObject Collectible;
         public int Durability;
+        public TreeAttribute Attributes = new();
         public ItemStack(CollectibleObject collectible) { Collectible = collectible; Durability = collectible.Durability; }
     }
 
@@ -153,10 +155,9 @@ namespace Vintagestory.API.Common
         }
     }
 
-    public class Block
+    public class Block : CollectibleObject
     {
         public int Id;
-        public AssetLocation Code;
         public string Class;
         public string EntityClass;
         public EnumBlockMaterial BlockMaterial;
@@ -195,9 +196,6 @@ namespace Vintagestory.API.Common
         {
             world.BlockAccessor.SetBlock(0, pos);
         }
-
-        public virtual void OnBlockPlaced(IWorldAccessor world, BlockPos blockPos) { }
-        public virtual void OnBlockRemoved(IWorldAccessor world, BlockPos pos) { }
     }
 
     public class BlockSounds

@@ -157,6 +157,14 @@ namespace Host
             for (float t = 0; t < seconds; t += dt) Tick(dt);
         }
 
+        /// <summary>Tesselates the block entity at pos into one mesh, as the client's chunk tesselator does.</summary>
+        public MeshData Tesselate(BlockPos pos)
+        {
+            var pool = new MeshPool();
+            BlockAccessor.GetBlockEntity<BlockEntity>(pos)?.OnTesselation(pool, Client.Tesselator);
+            return pool.Mesh;
+        }
+
         internal void Queue(Action delivery) => packets.Enqueue(delivery);
 
         void Flush()
@@ -204,7 +212,7 @@ namespace Host
         }
     }
 
-    /// <summary>Turns a shape into a plain box mesh: the eight corners of each of its element boxes, in blocks (no renderer).</summary>
+    /// <summary>Turns a shape into a plain box mesh, the eight corners of one block (no renderer); a missing shape gives none.</summary>
     public class Tesselator : ITesselatorAPI
     {
         readonly Game game;
@@ -213,16 +221,21 @@ namespace Host
         public MeshData TesselateShape(string shapePath)
         {
             var loc = AssetLocation.Create(shapePath, "game");
-            string file = game.AssetPath(new AssetLocation(loc.Domain + ":shapes/" + loc.Path + ".json"));
             var mesh = new MeshData();
-            foreach (JsonNode el in JsonNode.Parse(File.ReadAllText(file))["elements"].AsArray())
+            if (!File.Exists(game.AssetPath(new AssetLocation(loc.Domain + ":shapes/" + loc.Path + ".json"))))
             {
-                float[] from = el["from"].AsArray().Select(v => (float)v / 16).ToArray(), to = el["to"].AsArray().Select(v => (float)v / 16).ToArray();
-                for (int i = 0; i < 8; i++)
-                    mesh.xyz.AddRange(new[] { (i & 1) == 0 ? from[0] : to[0], (i & 2) == 0 ? from[1] : to[1], (i & 4) == 0 ? from[2] : to[2] });
+                game.Log.Add("[Warning] Shape not found: " + loc);
+                return mesh;
             }
+            for (int i = 0; i < 8; i++) mesh.xyz.AddRange(new float[] { i & 1, (i >> 1) & 1, (i >> 2) & 1 });
             return mesh;
         }
+    }
+
+    public class MeshPool : ITerrainMeshPool
+    {
+        public readonly MeshData Mesh = new();
+        public void AddMeshData(MeshData data) => Mesh.AddMeshData(data);
     }
 
     public class Player : IClientPlayer, IServerPlayer
@@ -239,7 +252,7 @@ namespace Host
     {
         readonly Game game;
         public readonly Dictionary<BlockPos, int> BlockIds = new();
-        public readonly Dictionary<BlockPos, object> BlockEntities = new();
+        public readonly Dictionary<BlockPos, BlockEntity> BlockEntities = new();
         public readonly Dictionary<BlockPos, int> Light = new();
         public int SunLight = 24;
 
@@ -247,25 +260,24 @@ namespace Host
 
         public Block GetBlock(BlockPos pos) => game.BlockTypes[BlockIds.GetValueOrDefault(pos)];
 
-        /// <summary>Puts a block at pos; the one it replaces is removed first, and a block with an entity class gets its entity.</summary>
-        public void SetBlock(int blockId, BlockPos pos)
+        /// <summary>Puts a block at pos, placed from the stack given; the entity of the block it replaces is removed first, and a block with an entity class gets its entity.</summary>
+        public void SetBlock(int blockId, BlockPos pos, ItemStack byItemStack)
         {
-            Block old = GetBlock(pos);
-            if (old.Id != 0) old.OnBlockRemoved(game.Server.World, pos);
+            BlockEntity old = BlockEntities.GetValueOrDefault(pos);
             BlockEntities.Remove(pos);
             if (blockId == 0) BlockIds.Remove(pos); else BlockIds[pos] = blockId;
-            if (blockId == 0) return;
+            old?.OnBlockRemoved();
             Block block = game.BlockTypes[blockId];
-            if (block.EntityClass != null && game.BlockEntityClasses.TryGetValue(block.EntityClass, out var type))
-            {
-                var be = (Vintagestory.API.Common.BlockEntity)Activator.CreateInstance(type);
-                be.Pos = pos;
-                be.Block = block;
-                BlockEntities[pos] = be;
-                be.Initialize(game.Server);
-            }
-            block.OnBlockPlaced(game.Server.World, pos);
+            if (block.EntityClass == null || !game.BlockEntityClasses.TryGetValue(block.EntityClass, out var type)) return;
+            var be = (BlockEntity)Activator.CreateInstance(type);
+            be.Pos = pos;
+            be.Block = block;
+            BlockEntities[pos] = be;
+            be.Initialize(game.Server);
+            be.OnBlockPlaced(byItemStack);
         }
+
+        public void SetBlock(int blockId, BlockPos pos) => SetBlock(blockId, pos, null);
 
         public int GetLightLevel(int x, int y, int z, EnumLightLevelType type) => Light.TryGetValue(new BlockPos(x, y, z), out int l) ? l : SunLight;
 
