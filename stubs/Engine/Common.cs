@@ -15,7 +15,7 @@ namespace Vintagestory.API.Common
     public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer }
     public enum EnumAppSide { Server, Client }
     public enum EnumHandling { PassThrough, PreventDefault }
-    public enum EnumBlockMaterial { Air, Stone, Ore, Soil, Gravel, Sand, Snow, Wood, Plant }
+    public enum EnumBlockMaterial { Air, Stone, Ore, Soil, Gravel, Sand, Snow, Wood }
     public enum EnumParticleModel { Quad, Cube }
     public enum EnumItemUseCancelReason { ReleasedMouse }
     public enum EnumLightLevelType { MaxLight }
@@ -158,7 +158,6 @@ namespace Vintagestory.API.Common
     public class Block : CollectibleObject
     {
         public int Id;
-        public string Class;
         public string EntityClass;
         public EnumBlockMaterial BlockMaterial;
         public float Resistance = 2f;
@@ -166,9 +165,7 @@ namespace Vintagestory.API.Common
         public BlockSounds Sounds { get; set; }
         public Dictionary<string, string> Variant = new();
         public JsonObject Attributes = new();
-        public ICoreAPI Api;
-
-        public virtual void OnLoaded(ICoreAPI api) => Api = api;
+        public virtual void OnLoaded(ICoreAPI api) { }
 
         public EnumBlockMaterial GetBlockMaterial(IBlockAccessor blockAccessor, BlockPos pos, ItemStack stack = null) => BlockMaterial;
 
@@ -270,10 +267,7 @@ namespace Vintagestory.API.Common
 
     public class AnimationTrigger { public string Animation; }
 
-    public class ActiveSlotChangeEventArgs
-    {
-        public int FromSlot, ToSlot;
-    }
+    public class ActiveSlotChangeEventArgs { }
 
     public delegate bool StartAnimationDelegate(ref AnimationMetaData animationMeta, ref EnumHandling handling);
 

@@ -17,7 +17,6 @@ namespace Vintagestory.API.Common
         public virtual void OnBlockRemoved() { }
         public virtual void MarkDirty(bool redrawOnClient = false) { }
         public virtual void FromTreeAttributes(TreeAttribute tree, IWorldAccessor worldForResolving) { }
-        public virtual void ToTreeAttributes(TreeAttribute tree) { }
         public virtual bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tesselator) => false;
     }
 }

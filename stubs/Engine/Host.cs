@@ -124,8 +124,7 @@ namespace Host
 
         public bool SetActiveSlot(int slot)
         {
-            var args = new ActiveSlotChangeEventArgs { FromSlot = ClientPlayer.InventoryManager.ActiveSlotNumber, ToSlot = slot };
-            if (Client.Events.RaiseBeforeActiveSlotChanged(args) == EnumHandling.PreventDefault) return false;
+            if (Client.Events.RaiseBeforeActiveSlotChanged(new ActiveSlotChangeEventArgs()) == EnumHandling.PreventDefault) return false;
             ClientPlayer.InventoryManager.ActiveSlotNumber = slot;
             return true;
         }
@@ -201,7 +200,6 @@ namespace Host
                     string cls = (string)def["class"];
                     Block block = cls != null && game.BlockClasses.TryGetValue(cls, out var type) ? (Block)Activator.CreateInstance(type) : new Block();
                     block.Code = new AssetLocation(mod.Id + ":" + string.Join("-", variant.Values.Prepend((string)def["code"])));
-                    block.Class = cls;
                     block.EntityClass = (string)def["entityClass"];
                     block.Variant = variant;
                     block.Attributes = def["attributes"]?.DeepClone().AsObject() ?? new JsonObject();
