@@ -14,7 +14,7 @@ namespace Vintagestory.API.Common
 {
     public enum EnumTool { Knife, Pickaxe, Axe, Sword, Shovel, Hammer }
     public enum EnumAppSide { Server, Client }
-    public enum EnumHandling { PassThrough, PreventDefault }
+    public enum EnumHandling { PassThrough }
     public enum EnumBlockMaterial { Air, Stone, Ore, Soil, Gravel, Sand, Snow, Wood }
     public enum EnumParticleModel { Quad, Cube }
     public enum EnumItemUseCancelReason { ReleasedMouse }
@@ -253,7 +253,6 @@ namespace Vintagestory.API.Common
     public class AnimationMetaData
     {
         public string Animation;
-        public float AnimationSpeed = 1f;
         /// <summary>Length of the animation in frames, played at 30 frames a second.</summary>
         public int Frames = 40;
     }
@@ -281,14 +280,12 @@ namespace Vintagestory.API.Common
         public bool IsAnimationActive(string anim) => ActiveAnimationsByAnimCode.ContainsKey(anim);
         public void StopAnimation(string anim) => ActiveAnimationsByAnimCode.Remove(anim);
 
-        /// <summary>Starts at frame 0 and tells the listeners; a listener may prevent it.</summary>
-        public bool StartAnimation(AnimationMetaData meta)
+        /// <summary>Starts at frame 0 and tells the listeners.</summary>
+        public void StartAnimation(AnimationMetaData meta)
         {
             ActiveAnimationsByAnimCode[meta.Animation] = new RunningAnimation { Meta = meta };
             var handling = EnumHandling.PassThrough;
             OnStartAnimation?.Invoke(ref meta, ref handling);
-            if (handling == EnumHandling.PreventDefault) StopAnimation(meta.Animation);
-            return handling != EnumHandling.PreventDefault;
         }
 
         /// <summary>Moves every running animation on by dt; past its last frame it wraps and counts an iteration.</summary>
@@ -296,7 +293,7 @@ namespace Vintagestory.API.Common
         {
             foreach (var ra in ActiveAnimationsByAnimCode.Values)
             {
-                ra.CurrentFrame += dt * 30f * ra.Meta.AnimationSpeed;
+                ra.CurrentFrame += dt * 30f;
                 if (ra.CurrentFrame < ra.Meta.Frames) continue;
                 ra.CurrentFrame %= ra.Meta.Frames;
                 ra.Iterations++;

@@ -22,7 +22,7 @@ namespace Host
         public override string ToString() => $"{Side} {What}: {Data}" + (At == null ? "" : $" at {At.X:0.##}, {At.Y:0.##}, {At.Z:0.##}");
     }
 
-    public record Mod(string Id, string Folder, Assembly Assembly, List<ModSystem> Systems);
+    public record Mod(string Id, string Folder, List<ModSystem> Systems);
 
     public class Game : IDisposable
     {
@@ -58,7 +58,7 @@ namespace Host
             using var info = JsonDocument.Parse(File.ReadAllText(Path.Combine(folder, "modinfo.json")));
             var systems = assembly.GetTypes().Where(t => t.IsSubclassOf(typeof(ModSystem)) && !t.IsAbstract)
                 .Select(t => (ModSystem)Activator.CreateInstance(t)).ToList();
-            var mod = new Mod(info.RootElement.GetProperty("modid").GetString(), folder, assembly, systems);
+            var mod = new Mod(info.RootElement.GetProperty("modid").GetString(), folder, systems);
             Mods.Add(mod);
             return mod;
         }
@@ -122,11 +122,10 @@ namespace Host
 
         public void MouseUp() => ClientPlayer.Entity.Controls.LeftMouseDown = false;
 
-        public bool SetActiveSlot(int slot)
+        public void SetActiveSlot(int slot)
         {
-            if (Client.Events.RaiseBeforeActiveSlotChanged(new ActiveSlotChangeEventArgs()) == EnumHandling.PreventDefault) return false;
+            Client.Events.RaiseBeforeActiveSlotChanged(new ActiveSlotChangeEventArgs());
             ClientPlayer.InventoryManager.ActiveSlotNumber = slot;
-            return true;
         }
 
         /// <summary>One frame: animations move on, the client ticks, what the server learns from the client is copied over, then the server ticks.</summary>
@@ -366,13 +365,7 @@ namespace Host
         public void RaiseLeaveWorld() => LeaveWorld?.Invoke();
         public void RaisePlayerNowPlaying(IServerPlayer player) => PlayerNowPlaying?.Invoke(player);
 
-        public EnumHandling RaiseBeforeActiveSlotChanged(ActiveSlotChangeEventArgs args)
-        {
-            var result = EnumHandling.PassThrough;
-            foreach (ActiveSlotChangeDelegate d in BeforeActiveSlotChanged?.GetInvocationList() ?? Array.Empty<Delegate>())
-                if (d(args) == EnumHandling.PreventDefault) result = EnumHandling.PreventDefault;
-            return result;
-        }
+        public void RaiseBeforeActiveSlotChanged(ActiveSlotChangeEventArgs args) => BeforeActiveSlotChanged?.Invoke(args);
     }
 
     /// <summary>One side's channels; a packet is serialized with protobuf-net and the bytes are handed to the other side's channel of the same name.</summary>
