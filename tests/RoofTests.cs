@@ -53,14 +53,19 @@ namespace Tests
             var lower = Place("standard", "east", 0, 0, 0);
             Assert.Equal((3, AutoSlopePlacement.Middle), Shape(lower.Info));
             var upper = Place("standard", "east", 1, 0, 0);
-            Assert.Equal((1, AutoSlopePlacement.Upper), Shape(upper.Info));
-            Assert.Equal((2, AutoSlopePlacement.Lower), Shape(lower.Info));
+            var settled = ((2, AutoSlopePlacement.Lower), (2, AutoSlopePlacement.Upper));
+            Assert.Equal(settled, (Shape(lower.Info), Shape(upper.Info)));
+            var upperFirst = Place("standard", "east", 1, 0, 40);
+            Assert.Equal(settled, (Shape(Place("standard", "east", 0, 0, 40).Info), Shape(upperFirst.Info)));
 
             game.BlockAccessor.SetBlock(0, upper.Pos);
             Assert.Equal((3, AutoSlopePlacement.Middle), Shape(lower.Info));
 
-            Place("standard", "east", 0, 1, 0);
+            var middle = Place("standard", "east", 0, 1, 0);
             Assert.Equal((4, AutoSlopePlacement.Lower), Shape(lower.Info));
+            var top = Place("standard", "east", 0, 2, 0);
+            Assert.Equal(new[] { (5, AutoSlopePlacement.Lower), (5, AutoSlopePlacement.Middle), (5, AutoSlopePlacement.Upper) },
+                new[] { lower, middle, top }.Select(p => Shape(p.Info)));
 
             var corner = Place("standard", "east", 0, 0, 10);
             Place("standard", "north", 1, 0, 10);
@@ -101,7 +106,7 @@ namespace Tests
             Place("standard", "east", 10, 1, 0);
             Place("standard", "west", 12, 0, 0);
             var ridge = Place("ridge", "north", 11, 1, 0);
-            Assert.Equal((1, AutoSlopePlacement.Upper), Shape(ridge.RidgeInfo[BlockFacing.WEST.Index]));
+            Assert.Equal((2, AutoSlopePlacement.Upper), Shape(ridge.RidgeInfo[BlockFacing.WEST.Index]));
             Assert.Equal((3, AutoSlopePlacement.Middle), Shape(ridge.RidgeInfo[BlockFacing.EAST.Index]));
             Assert.Null(ridge.RidgeInfo[BlockFacing.NORTH.Index]);
 

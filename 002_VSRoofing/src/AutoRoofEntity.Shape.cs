@@ -47,9 +47,13 @@ public partial class AutoRoofEntity
         SideEaveVariant = tree.GetValueOrDefault("sideEaveVariant") as EaveVariant? ?? SideEaveVariant;
     }
 
-    /// <summary>Works out this piece's shape from its neighbours by the rule of its roof type, and stores it.</summary>
+    /// <summary>
+    /// Works out this piece's shape from its neighbours by the rule of its roof type, and stores it.
+    /// A changed shape refreshes the neighbours in turn, so the roof settles whatever the build order.
+    /// </summary>
     public void ReconfigureEntity(bool rebuildMesh)
     {
+        var (before, ridgeBefore) = ((Info, RoofCornerType, CornerInfo), RidgeInfo);
         switch (RoofType)
         {
             case AutoRoofType.Standard:
@@ -65,6 +69,8 @@ public partial class AutoRoofEntity
                 break;
         }
         MarkDirty(rebuildMesh);
+        if (!before.Equals((Info, RoofCornerType, CornerInfo)) || !ridgeBefore.SequenceEqual(RidgeInfo))
+            UpdateNeighbourEntities();
     }
 
     public override bool OnTesselation(ITerrainMeshPool mesher, ITesselatorAPI tesselator)
