@@ -497,7 +497,7 @@ namespace Vintagestory.Client.NoObf
     /// <summary>
     /// The client's block breaking: while the left mouse is down on a selected block, the held
     /// tool's hit animation plays and each tick breaks a little more of the block; at zero the
-    /// server breaks it. Once a second, blocks no longer hit heal.
+    /// server breaks it. Once a second, blocks no longer hit heal. Each join makes one; leaving the world stops it.
     /// </summary>
     public class SystemMouseInWorldInteractions
     {
@@ -510,8 +510,8 @@ namespace Vintagestory.Client.NoObf
         public SystemMouseInWorldInteractions(Game game)
         {
             this.game = game;
-            game.Client.Events.RegisterGameTickListener(OnGameTick, 0);
-            game.Client.Events.RegisterGameTickListener(OnEverySecond, 1000);
+            long[] ids = { game.Client.Events.RegisterGameTickListener(OnGameTick, 0), game.Client.Events.RegisterGameTickListener(OnEverySecond, 1000) };
+            game.Client.Events.LeaveWorld += () => Array.ForEach(ids, game.Client.Events.UnregisterGameTickListener);
         }
 
         void OnGameTick(float dt)
