@@ -89,6 +89,14 @@ namespace Tests
             Assert.Equal(3, Shown(w, EnumAppSide.Client, "camera shake").Count);
             Assert.Equal(3, Sent<DurabilityHitPacket>(w).Count);
             Assert.Equal(99, player.InventoryManager.ActiveHotbarSlot.Itemstack.Durability);
+
+            // A long tick crossing two frames hits twice before the block's sounds come back.
+            w.Game.MouseDown();
+            w.Game.Tick();
+            w.Game.Tick(0.9f);
+            w.Game.Tick();
+            Assert.Equal(5, Sent<DurabilityHitPacket>(w).Count);
+            Assert.Equal("game:sounds/block/rock-hit", w.Stone.Sounds.Hit?.ToString());
         }
 
         [Fact]

@@ -32,6 +32,7 @@ namespace Systems
         private AnimationManager _activeMgr;
         private string _activeAnim;
         private bool _suppressAfterSlotChange = false;
+        private BlockSounds _mutedSounds;
 
         /// <summary>
         /// Compiler-generated backing field of the static auto-property, written through reflection
@@ -266,11 +267,12 @@ namespace Systems
             BlockSounds saved = null;
             bool restored = false;
             // The block's sounds are swapped for a clone with the generic hit and knife-specific
-            // sounds removed, so only the custom knife sound plays for this impact.
-            if (block?.Sounds != null)
+            // sounds removed, so only the custom knife sound plays for this impact. A later hit in
+            // the same tick finds the clone still in place and leaves it to the first restore.
+            if (block?.Sounds != null && block.Sounds != _mutedSounds)
             {
                 saved = block.Sounds;
-                block.Sounds = saved.Clone();
+                block.Sounds = _mutedSounds = saved.Clone();
                 block.Sounds.Hit = null;
                 block.Sounds.ByTool?.Remove(EnumTool.Knife);
                 restored = true;
