@@ -75,7 +75,7 @@ namespace ImmersiveMining.Config
             {
                 // On a read or parse error, hardcoded fallbacks are used. These differ from the
                 // ConfigData defaults: multiplier 8 vs 12, shake frame 26 vs 22, moving weakening
-                // 0.3 vs 0.4. StaminaPerHit is not set here.
+                // 0.3 vs 0.4.
                 api.Logger.Error($"[AxeConfig] Load failed: {ex}");
                 AxeDamageMultiplier = 8;
                 AxeTreeDamageMultiplier = 20;
@@ -87,6 +87,7 @@ namespace ImmersiveMining.Config
                 DarkWeakeningPercent = 0.50f;
                 MovingWeakeningPercent = 0.30f;
                 EdgeWeakeningPercent = 0.30f;
+                StaminaPerHit = 15;
             }
         }
         

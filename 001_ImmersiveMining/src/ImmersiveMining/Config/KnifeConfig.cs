@@ -70,8 +70,7 @@ namespace ImmersiveMining.Config
             {
                 api.Logger.Error($"[KnifeConfig] Load failed, using defaults: {ex}");
                 // Fallbacks differ from the file defaults (multiplier 4 vs 3, shake 0.15 vs 0.05,
-                // both hands true vs false). StaminaPerHit is not reset, so it keeps its previous
-                // value.
+                // both hands true vs false).
                 KnifeDamageMultiplier = 4;
                 ShakeAmount           = .15f;
                 ShakeFrames           = new float[] { 15f, 20f, 25f };
@@ -81,6 +80,7 @@ namespace ImmersiveMining.Config
                 DarkWeakeningPercent   = 0.5f;
                 MovingWeakeningPercent = 0.3f;
                 EdgeWeakeningPercent   = 0.3f;
+                StaminaPerHit          = 15;
             }
         }
 

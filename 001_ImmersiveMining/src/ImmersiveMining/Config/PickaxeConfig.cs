@@ -72,9 +72,7 @@ namespace ImmersiveMining.Config
             catch (Exception ex)
             {
                 api.Logger.Error($"[PickaxeConfig] Load failed: {ex}");
-                // The fallback multiplier is 8, while the default file uses 12. StaminaPerHit is
-                // not set here, so after a failed load it stays at its prior value, 0 if never
-                // loaded.
+                // The fallback multiplier is 8, while the default file uses 12.
                 PickaxeDamageMultiplier = 8;
                 ShakeAmount             = 0.25f;
                 ShakeFrame              = 6f;
@@ -84,6 +82,7 @@ namespace ImmersiveMining.Config
                 DarkWeakeningPercent   = 0.5f;
                 MovingWeakeningPercent = 0.3f;
                 EdgeWeakeningPercent   = 0.3f;
+                StaminaPerHit          = 25;
             }
         }
 

@@ -25,8 +25,8 @@ namespace ImmersiveMining.Config
         public static int StaminaPerHit { get; private set; }
 
         /// <summary>
-        /// If the file exists but is unreadable or malformed, every value except StaminaPerHit is
-        /// reset by the catch block, and the file is left as is.
+        /// If the file exists but is unreadable or malformed, every value is reset by the catch
+        /// block, and the file is left as is.
         /// </summary>
         public static void LoadOrCreate(ICoreAPI api)
         {
@@ -81,6 +81,7 @@ namespace ImmersiveMining.Config
                 DarkWeakeningPercent   = 0.5f;
                 MovingWeakeningPercent = 0.3f;
                 EdgeWeakeningPercent   = 0.3f;
+                StaminaPerHit          = 15;
             }
         }
 
