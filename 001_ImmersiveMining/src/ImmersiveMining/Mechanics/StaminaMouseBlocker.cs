@@ -193,7 +193,7 @@ namespace ImmersiveMining.Mechanics
         {
             // Reflection is resolved only once. After that, the result is reported from the cached
             // fields even if the first attempt failed.
-            if (resolved) return vigorApi != null && (miGetCurrent != null || miIsExhausted != null);
+            if (resolved) return vigorApi != null && miIsExhausted != null;
             resolved = true;
 
             try
