@@ -157,13 +157,12 @@ namespace Systems
                 if (_suppressAfterSlotChange && IsHoldingAxe())
                 {
                     // Any of these signals means a fresh swing started after the slot change: a
-                    // higher iteration count, the frame moving backwards, a frame at the start, or
-                    // no earlier sample.
+                    // higher iteration count, the frame moving backwards, or a frame at the start.
+                    // The first sample only sets the baseline.
                     bool iterChanged  = _lastIter >= 0 && state.Iterations > _lastIter;
                     bool frameJumped  = _lastIter >= 0 && state.CurrentFrame < _lastFrame;
                     bool frameReset   = state.CurrentFrame <= 0.1f;
-                    bool firstSample  = _lastIter < 0;
-                    if (iterChanged || frameJumped || frameReset || firstSample)
+                    if (iterChanged || frameJumped || frameReset)
                     {
                         _suppressAfterSlotChange = false;
                         _hitArmed = true;

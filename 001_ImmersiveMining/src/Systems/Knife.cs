@@ -162,8 +162,7 @@ namespace Systems
                     bool iterChanged  = _lastIter >= 0 && state.Iterations > _lastIter;
                     bool frameJumped  = _lastIter >= 0 && state.CurrentFrame < _lastFrame;
                     bool frameReset   = state.CurrentFrame <= 0.1f;
-                    bool firstSample  = _lastIter < 0;
-                    if (iterChanged || frameJumped || frameReset || firstSample)
+                    if (iterChanged || frameJumped || frameReset)
                     {
                         _suppressAfterSlotChange = false;
                         _nextImpactIndex = 0;

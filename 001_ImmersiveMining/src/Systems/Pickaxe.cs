@@ -185,10 +185,8 @@ namespace Systems
                     bool frameWrapped = _lastIter >= 0 && state.CurrentFrame < _lastFrame;
                     bool freshStart   = state.CurrentFrame <= 0.1f;
                     // Any one of these ends suppression. With no baseline (after the reset) the
-                    // first tick that finds a state resumes at once.
-                    bool noBaseline   = _lastIter < 0;
-
-                    if (iterAdvanced || frameWrapped || freshStart || noBaseline)
+                    // first tick that finds a state only sets it.
+                    if (iterAdvanced || frameWrapped || freshStart)
                     {
                         _suppressAfterSlotChange = false;
 

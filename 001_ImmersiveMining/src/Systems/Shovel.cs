@@ -164,9 +164,7 @@ namespace Systems
                     bool iterAdvanced = _lastIter >= 0 && state.Iterations > _lastIter;
                     bool frameWrapped = _lastIter >= 0 && state.CurrentFrame < _lastFrame;
                     bool freshStart   = state.CurrentFrame <= 0.1f;
-                    bool noBaseline   = _lastIter < 0;
-
-                    if (iterAdvanced || frameWrapped || freshStart || noBaseline)
+                    if (iterAdvanced || frameWrapped || freshStart)
                     {
                         _suppressAfterSlotChange = false;
                         _hitArmed = true;
