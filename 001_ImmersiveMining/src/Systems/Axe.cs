@@ -2,6 +2,7 @@ using ImmersiveMining;
 using ImmersiveMining.Config;
 using ImmersiveMining.Mechanics;
 using System;
+using System.Collections.Generic;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
 using Vintagestory.API.Common.Entities;
@@ -31,6 +32,7 @@ namespace Systems
         private AnimationManager _activeMgr;
         private string _activeAnim;
         private bool _suppressAfterSlotChange = false;
+        private readonly List<Action> _unsubscribe = new();
 
         private const string LogPrefix = "[ImmersiveMining/Axe]";
 
@@ -59,8 +61,9 @@ namespace Systems
         private void Subscribe(AnimationManager mgr)
         {
             if (mgr == null) return;
-            mgr.OnStartAnimation += (ref AnimationMetaData meta, ref EnumHandling h) =>
-                HandleStart(mgr, ref meta, ref h);
+            bool Handler(ref AnimationMetaData meta, ref EnumHandling h) => HandleStart(mgr, ref meta, ref h);
+            mgr.OnStartAnimation += Handler;
+            _unsubscribe.Add(() => mgr.OnStartAnimation -= Handler);
         }
 
         /// <summary>
@@ -349,6 +352,7 @@ namespace Systems
         public void Dispose()
         {
             capi.Event.BeforeActiveSlotChanged -= OnBeforeSlotChanged;
+            _unsubscribe.ForEach(unsubscribe => unsubscribe());
             if (_tickId != 0) capi.Event.UnregisterGameTickListener(_tickId);
         }
 

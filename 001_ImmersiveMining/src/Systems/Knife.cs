@@ -2,6 +2,7 @@ using ImmersiveMining;
 using ImmersiveMining.Config;
 using ImmersiveMining.Mechanics;
 using System;
+using System.Collections.Generic;
 using System.Reflection;
 using Vintagestory.API.Client;
 using Vintagestory.API.Common;
@@ -33,6 +34,7 @@ namespace Systems
         private string _activeAnim;
         private bool _suppressAfterSlotChange = false;
         private BlockSounds _mutedSounds;
+        private readonly List<Action> _unsubscribe = new();
 
         /// <summary>
         /// Compiler-generated backing field of the static auto-property, written through reflection
@@ -90,8 +92,9 @@ namespace Systems
         private void Subscribe(AnimationManager mgr)
         {
             if (mgr == null) return;
-            mgr.OnStartAnimation += (ref AnimationMetaData meta, ref EnumHandling h) =>
-                HandleStart(mgr, ref meta, ref h);
+            bool Handler(ref AnimationMetaData meta, ref EnumHandling h) => HandleStart(mgr, ref meta, ref h);
+            mgr.OnStartAnimation += Handler;
+            _unsubscribe.Add(() => mgr.OnStartAnimation -= Handler);
         }
 
         private bool HandleStart(AnimationManager senderMgr, ref AnimationMetaData meta, ref EnumHandling handling)
@@ -410,6 +413,7 @@ namespace Systems
         public void Dispose()
         {
             capi.Event.BeforeActiveSlotChanged -= OnBeforeSlotChanged;
+            _unsubscribe.ForEach(unsubscribe => unsubscribe());
             if (_tickId != 0) capi.Event.UnregisterGameTickListener(_tickId);
             // Disposal restores durability in case a swing ended while it was zeroed.
             DurabilityField.SetValue(null, OrigDurability); // safety net

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ImmersiveMining;
 using ImmersiveMining.Config;
 using ImmersiveMining.Mechanics;
@@ -48,6 +49,7 @@ namespace Systems
         /// </summary>
         bool _suppressAfterSlotChange = false;
         private long _tickId = 0;
+        readonly List<Action> _unsubscribe = new();
 
         public Pickaxe(ICoreClientAPI api)
         {
@@ -104,8 +106,9 @@ namespace Systems
         void Subscribe(AnimationManager mgr)
         {
             if (mgr == null) return;
-            mgr.OnStartAnimation += (ref AnimationMetaData meta, ref EnumHandling h) =>
-                HandleStart(mgr, ref meta, ref h);
+            bool Handler(ref AnimationMetaData meta, ref EnumHandling h) => HandleStart(mgr, ref meta, ref h);
+            mgr.OnStartAnimation += Handler;
+            _unsubscribe.Add(() => mgr.OnStartAnimation -= Handler);
         }
 
         /// <summary>
@@ -369,6 +372,7 @@ namespace Systems
         public void Dispose()
         {
             capi.Event.BeforeActiveSlotChanged -= OnBeforeSlotChanged;
+            _unsubscribe.ForEach(unsubscribe => unsubscribe());
             if (_tickId != 0) capi.Event.UnregisterGameTickListener(_tickId);
         }
         internal static void ClearPickaxeTriggers(AnimationManager m)

@@ -43,6 +43,7 @@ namespace Systems
         float _lastFrame = 0f;
         long _tickId = 0;
         bool _suppressAfterSlotChange = false;
+        readonly List<Action> _unsubscribe = new();
 
         public Shovel(ICoreClientAPI api)
         {
@@ -91,8 +92,9 @@ namespace Systems
         void Subscribe(AnimationManager mgr)
         {
             if (mgr == null) return;
-            mgr.OnStartAnimation += (ref AnimationMetaData meta, ref EnumHandling h) =>
-                HandleStart(mgr, ref meta, ref h);
+            bool Handler(ref AnimationMetaData meta, ref EnumHandling h) => HandleStart(mgr, ref meta, ref h);
+            mgr.OnStartAnimation += Handler;
+            _unsubscribe.Add(() => mgr.OnStartAnimation -= Handler);
         }
 
         bool HandleStart(AnimationManager senderMgr, ref AnimationMetaData meta, ref EnumHandling handling)
@@ -432,6 +434,7 @@ namespace Systems
         public void Dispose()
         {
             capi.Event.BeforeActiveSlotChanged -= OnBeforeSlotChanged;
+            _unsubscribe.ForEach(unsubscribe => unsubscribe());
             if (_tickId != 0) capi.Event.UnregisterGameTickListener(_tickId);
         }
     }
