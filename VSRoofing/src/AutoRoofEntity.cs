@@ -140,7 +140,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
                 cornerInfo.x = new AutoSlopeCornerInfo()
                 {
                     Slope = perpDownFromSide.info?.Slope ?? 3,
-                    Placement = (AutoSlopePlacement)(perpDownFromSide.info?.Placement ?? AutoSlopePlacement.Middle),
+                    Placement = perpDownFromSide.info?.Placement ?? AutoSlopePlacement.Middle,
                     Direction = perpDownFromSide.direction
                 };
             }
@@ -168,7 +168,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
                 cornerInfo.x = new AutoSlopeCornerInfo()
                 {
                     Slope = perpUpFromSide.info?.Slope ?? 3,
-                    Placement = (AutoSlopePlacement)(perpUpFromSide.info?.Placement ?? AutoSlopePlacement.Middle),
+                    Placement = perpUpFromSide.info?.Placement ?? AutoSlopePlacement.Middle,
                     Direction = perpUpFromSide.direction
                 };
 
@@ -236,7 +236,7 @@ public partial class AutoRoofEntity : BlockEntityChisel, IRotatable
             cornerInfo.x = new AutoSlopeCornerInfo()
             {
                 Slope = perpDownFromSide.info?.Slope ?? 3,
-                Placement = (AutoSlopePlacement)(perpDownFromSide.info?.Placement ?? AutoSlopePlacement.Middle),
+                Placement = perpDownFromSide.info?.Placement ?? AutoSlopePlacement.Middle,
                 Direction = perpDownFromSide.direction
             };
         }

@@ -92,7 +92,7 @@ namespace ImmersiveMining
             DurabilityHelper.Apply(pkt.Tool, fromPlayer);
 
 			// ---- stamina drain (server-side, anti-cheat) ----
-			var ent = fromPlayer?.Entity as EntityPlayer;
+			var ent = fromPlayer?.Entity;
 			if (ent == null) return;
 
 			var cost = GetStaminaCost(pkt.Tool);

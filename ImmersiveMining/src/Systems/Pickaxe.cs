@@ -55,7 +55,7 @@ namespace Systems
         {
             capi = api;
 
-            animMgr = (AnimationManager)api.World.Player.Entity.AnimManager;
+            animMgr = api.World.Player.Entity.AnimManager;
             _shakeFrame  = PickaxeConfig.ShakeFrame;
             _shakeAmount = PickaxeConfig.ShakeAmount;
 

@@ -49,7 +49,7 @@ namespace Systems
         {
             capi = api ?? throw new ArgumentNullException(nameof(api));
 
-            animMgr = (AnimationManager)api.World.Player.Entity.AnimManager;
+            animMgr = api.World.Player.Entity.AnimManager;
             _shakeFrame = ShovelConfig.ShakeFrame;
             _shakeAmount = ShovelConfig.ShakeAmount;
 

@@ -77,7 +77,7 @@ namespace ImmersiveMining.Mechanics
             }
 
             // The percent is a fraction from 0 to 1; 1 stops progress entirely.
-            darkPct = (float)GameMath.Clamp((double)darkPct, 0.0, 1.0);
+            darkPct = (float)GameMath.Clamp(darkPct, 0.0, 1.0);
             return 1f - darkPct;
         }
     }

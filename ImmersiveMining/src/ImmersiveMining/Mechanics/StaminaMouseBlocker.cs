@@ -154,7 +154,7 @@ namespace ImmersiveMining.Mechanics
         
         private static void StopToolAnim(EntityPlayer ep, params string[] anims)
         {
-            var am = ep.AnimManager as AnimationManager;
+            var am = ep.AnimManager;
             if (am == null) return;
 
             foreach (var a in anims)

@@ -101,7 +101,7 @@ namespace ImmersiveMining.Patches
                 // one matching the camera is read.
                 mgr = cl.CameraMode == EnumCameraMode.FirstPerson ? p.SelfFpAnimManager : p.TpAnimManager;
             }
-            if (mgr == null) mgr = p.AnimManager as AnimationManager;
+            if (mgr == null) mgr = p.AnimManager;
             if (mgr == null) return false;
 
             // Both animation codes are tried; the first one that is running and near the target

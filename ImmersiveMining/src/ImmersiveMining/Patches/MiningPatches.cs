@@ -51,7 +51,7 @@ namespace ImmersiveMining.Patches
             if (tool == EnumTool.Knife && !ImmersiveMiningConfig.EnableKnife) return true;
             // Any other tool, or none at all, gets vanilla behaviour.
             if (tool != EnumTool.Pickaxe && tool != EnumTool.Axe && tool != EnumTool.Shovel && tool != EnumTool.Knife) return true;
-            (player.Entity.Api as ICoreAPICommon).ObjectCache["totalMsBlockBreaking"] = player.Entity.Api.World.ElapsedMilliseconds;
+            player.Entity.Api.ObjectCache["totalMsBlockBreaking"] = player.Entity.Api.World.ElapsedMilliseconds;
 
             switch (tool)
             {
