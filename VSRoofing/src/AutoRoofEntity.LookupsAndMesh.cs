@@ -7,7 +7,6 @@ using Vintagestory.API.Datastructures;
 using Vintagestory.API.MathTools;
 using Vintagestory.API.Util;
 using Vintagestory.GameContent;
-using static System.Net.Mime.MediaTypeNames;
 
 namespace VSRoofing
 {
@@ -157,13 +156,13 @@ namespace VSRoofing
                 LeftEdge = false,
                 RightEdge = false
             };
-            BlockPos thisCWPos = Pos.AddCopy(BlockFacing.FromCode(Block.Variant["side"]).GetCCW());
-            BlockPos thisCCWPos = Pos.AddCopy(BlockFacing.FromCode(Block.Variant["side"]).GetCW());
+            BlockPos thisLeftPos = Pos.AddCopy(BlockFacing.FromCode(Block.Variant["side"]).GetCCW());
+            BlockPos thisRightPos = Pos.AddCopy(BlockFacing.FromCode(Block.Variant["side"]).GetCW());
             BlockPos thisFrontPos = Pos.AddCopy(BlockFacing.FromCode(Block.Variant["side"]));
-            BlockPos thisRightCCWPos = Pos.AddCopy(BlockFacing.FromCode(Block.Variant["side"])).AddCopy(BlockFacing.UP);
-            AutoSlopeInfo? thisLeftSideSlopeInfo = GetMatchingAutoSlopeInfo(thisCWPos, CornerMatch.All);
-            AutoSlopeInfo? thisRightSideSlopeInfo = GetMatchingAutoSlopeInfo(thisCCWPos, CornerMatch.All);
-            AutoSlopeInfo? thisRightCorner = GetMatchingAutoSlopeInfo(thisRightCCWPos, CornerMatch.All);
+            BlockPos thisFrontUpPos = Pos.AddCopy(BlockFacing.FromCode(Block.Variant["side"])).AddCopy(BlockFacing.UP);
+            AutoSlopeInfo? thisLeftSideSlopeInfo = GetMatchingAutoSlopeInfo(thisLeftPos, CornerMatch.All);
+            AutoSlopeInfo? thisRightSideSlopeInfo = GetMatchingAutoSlopeInfo(thisRightPos, CornerMatch.All);
+            AutoSlopeInfo? thisRightCorner = GetMatchingAutoSlopeInfo(thisFrontUpPos, CornerMatch.All);
             AutoSlopeInfo? thisLeftCorner = GetMatchingAutoSlopeInfo(thisFrontPos, CornerMatch.All);
             AutoSlopeInfo? thisAboveLeftSlopeInfo = GetMatchingAutoSlopeInfo(Pos.AddCopy(BlockFacing.FromCode(Block.Variant["side"])), BlockFacing.FromCode(Block.Variant["side"]).Opposite.Code, CornerMatch.All);
             if (SideEaveVariant == EaveVariant.Right)
@@ -283,10 +282,8 @@ namespace VSRoofing
             // Also replaces the stored Beams as a side effect, so every mesh build refreshes them.
             Beams = GenerateBeams();
             int thisSnowCovered = SnowCovered;
-            foreach (var (key, value) in Beams)
+            foreach (var (thisMaterial, thisBeams) in Beams)
             {
-                string thisMaterial = key;
-                Beam[] thisBeams = value;
                 for (int i = 0; i < thisBeams.Length; i++)
                 {
                     MeshData thisBeamMesh = GenerateBeamMesh(tesselator, RoofBlock.FrameVariant(Frame), thisMaterial, thisBeams[i], i, thisSnowCovered);

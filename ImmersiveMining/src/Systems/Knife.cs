@@ -267,7 +267,7 @@ namespace Systems
             // Fire the custom sfx directly (bypasses tool-sound lookup)
             var knifeSound = new AssetLocation("immersivemining:sounds/knife/knifecut");
             BlockSounds saved = null;
-            bool restored = false;
+            bool muted = false;
             // The block's sounds are swapped for a clone with the generic hit and knife-specific
             // sounds removed, so only the custom knife sound plays for this impact. A later hit in
             // the same tick finds the clone still in place and leaves it to the first restore.
@@ -277,7 +277,7 @@ namespace Systems
                 block.Sounds = _mutedSounds = saved.Clone();
                 block.Sounds.Hit = null;
                 block.Sounds.ByTool?.Remove(EnumTool.Knife);
-                restored = true;
+                muted = true;
             }
 
             // Zero out durability on non-first hits.
@@ -288,7 +288,7 @@ namespace Systems
             if (sel != null)
                 DurabilityHelper.SendImpact(EnumTool.Knife, sel, knifeSound.ToShortString());
 
-            if (restored)
+            if (muted)
             {
                 // The original sounds object is put back on a later callback, after the impact has
                 // been sent with the muted clone.
