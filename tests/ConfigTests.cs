@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>I1: config files.</summary>
+    /// <summary>The config files the server writes, reads and clamps.</summary>
     public class ConfigTests
     {
         [Fact]

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>I7, I9-I13: the mod's patches and click blockers, through the stand-in's block breaking.</summary>
+    /// <summary>The mod's patches and click blockers, through the stand-in's block breaking.</summary>
     public class PatchTests
     {
         const float Dt = 0.033f;

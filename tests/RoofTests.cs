@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>R1-R5: roof pieces placed in a world with the roofing mod loaded.</summary>
+    /// <summary>Roof pieces placed in a world with the roofing mod loaded.</summary>
     public sealed class RoofTests : IDisposable
     {
         readonly string folder = Path.Combine(Path.GetTempPath(), "vsroofing-test-" + Guid.NewGuid().ToString("N"));

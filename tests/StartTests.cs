@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>I2-I6, I8, I14: the mod started on the stand-in, through joins, swings and hit packets.</summary>
+    /// <summary>The mod started on the stand-in, through joins, swings and hit packets.</summary>
     public class StartTests
     {
         static List<T> Sent<T>(TestWorld w) => w.Game.Packets.Select(p => p.Packet).OfType<T>().ToList();
